@@ -94,6 +94,7 @@ namespace Alvoria.Scorm.Proxy
                         log.Error(GetHttpResponseLogInfo(httpResponse, soapResponse));
                 }
 
+                httpResponse.Close();
                 return soapResponse;
             }
             catch (WebException e)

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Relay.aspx.cs" Inherits="Alvoria.Scorm.Proxy.Relay" %>
