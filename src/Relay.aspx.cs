@@ -52,6 +52,11 @@ namespace Alvoria.Scorm.Proxy
             //on what was given in the HTTP header.
             //Returns a string with the result - which is in turn returned to the client
 
+            if (Uri.Compare(new Uri(request.Headers["WSUrl"]), new Uri(ConfigurationManager.AppSettings["ScormEngineUrl"]), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+            {
+                Response.StatusCode = 403;
+                Response.End();
+            }
             HttpWebRequest webRequest = WebRequest.Create(request.Headers["WSUrl"]) as HttpWebRequest;
             webRequest.Referer = request.UrlReferrer != null ? request.UrlReferrer.AbsoluteUri : null;
             webRequest.Timeout = 30000;
@@ -117,6 +122,7 @@ namespace Alvoria.Scorm.Proxy
                     }
                     log.Error(msg);
                 }
+                if (e.Response != null) e.Response.Close();
 
                 throw;
             }

@@ -3,7 +3,7 @@
 # Build first: dotnet build src/Relay.csproj
 set -u
 cd "$(dirname "$0")/.."
-engine_port=9180 relay_port=9190
+engine_port=9100 relay_port=9190
 engine=http://127.0.0.1:$engine_port relay=http://127.0.0.1:$relay_port/Relay.aspx
 log=src/logs/relay.log
 python3 stubs/scorm_engine.py $engine_port 2>/dev/null & engine_pid=$!
@@ -29,6 +29,9 @@ check "POST is relayed with its SOAPAction and body" 'has "$post" "200 OK" &&
 
 get=$(curl -s -m 20 -f -H "WSUrl: $engine/ScormEngine" $relay)
 check "GET is relayed as a GET without a body" 'has "$get" "<Method>GET</Method>" && has "$get" "<Body></Body>"'
+
+other=$(curl -s -m 20 -o /dev/null -w '%{http_code}' -H "WSUrl: http://127.0.0.1:$((engine_port + 1))/ScormEngine" $relay)
+check "a WSUrl other than Web.config's ScormEngineUrl is refused with 403" '[ "$other" = 403 ]'
 
 error=$(curl -s -m 20 -o /dev/null -w '%{http_code}' -H "WSUrl: $engine/Missing" $relay)
 logged=$(tail -c +$logged_from $log 2>/dev/null)
