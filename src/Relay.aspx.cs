@@ -79,8 +79,7 @@ namespace Alvoria.Scorm.Proxy
                 }
 
                 // Log http request path and body 
-                isSendData = log != null;
-                if (isSendData) log.Debug(GetHttpRequestLogInfo(webRequest, postBody));
+                if (log != null) log.Debug(GetHttpRequestLogInfo(webRequest, postBody));
 
                 // Go get the response from the SCORM engine and bounce it back to the client.
                 HttpWebResponse httpResponse = (HttpWebResponse)webRequest.GetResponse();
@@ -90,8 +89,7 @@ namespace Alvoria.Scorm.Proxy
 
 
                 // Log http response
-                isSendData = log != null;
-                if (isSendData)
+                if (log != null)
                 {
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                         log.Debug(GetHttpResponseLogInfo(httpResponse, soapResponse));
@@ -105,8 +103,7 @@ namespace Alvoria.Scorm.Proxy
             catch (WebException e)
             {
                 //Log the error
-                isSendData = log != null;
-                if (isSendData)
+                if (log != null)
                 {
                     StringBuilder msg = new StringBuilder("Error message:" + e.Message + Environment.NewLine);
                     msg.Append("Error message:" + e.Message + Environment.NewLine);
@@ -129,8 +126,7 @@ namespace Alvoria.Scorm.Proxy
             catch (Exception e)
             {
                 //Log the error
-                isSendData = log != null;
-                if (isSendData)
+                if (log != null)
                 {
                     StringBuilder msg = new StringBuilder("Error message:" + e.Message + Environment.NewLine);
                     msg.Append("StackTrace:" + e.StackTrace + Environment.NewLine);
