@@ -63,15 +63,14 @@ namespace Alvoria.Scorm.Proxy
             webRequest.ContentType = "text/xml;charset=\"utf-8\"";
             webRequest.Accept = "text/xml";
             webRequest.Method = request.HttpMethod;
-            bool isSendData;
             try
             {
                 // possible not a POST call since '__VIEWSTATE' is usually not filled
-                isSendData = !request.HttpMethod.Equals("POST") && !request.HttpMethod.Equals("post");
+                bool isNotPost = !request.HttpMethod.Equals("POST") && !request.HttpMethod.Equals("post");
                 
                 Stream writeStream;
                 string postBody = null;
-                if (!isSendData)
+                if (!isNotPost)
                 {
                     webRequest.Headers.Add("SOAPAction", request.Headers["SOAPAction"]);
                     writeStream = webRequest.GetRequestStream();
